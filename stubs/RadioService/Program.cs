@@ -17,6 +17,8 @@ app.MapGet("/api/stations/{id}/stream", async (string id, HttpResponse response,
 {
     if (!stations.TryGetValue(id, out var station)) { response.StatusCode = 404; return; }
     response.ContentType = "audio/L16; rate=24000; channels=1";
+    // The stream also ends when the service stops, which otherwise waits for endless responses.
+    using var streaming = CancellationTokenSource.CreateLinkedTokenSource(aborted, app.Lifetime.ApplicationStopping);
     var clock = Stopwatch.StartNew(); var chunk = new byte[Rate / 5]; long sent = 0; double phase = 0;
     try
     {
@@ -24,10 +26,10 @@ app.MapGet("/api/stations/{id}/stream", async (string id, HttpResponse response,
         {
             double step = 2 * Math.PI * Playing(station).Hertz / Rate;
             for (int index = 0; index < chunk.Length; index += 2, phase += step) BitConverter.TryWriteBytes(chunk.AsSpan(index), (short)(Math.Sin(phase) * 8000));
-            await response.Body.WriteAsync(chunk, aborted); sent += chunk.Length / 2;
+            await response.Body.WriteAsync(chunk, streaming.Token); sent += chunk.Length / 2;
             // Real-time rate, kept one second ahead of the listener as its buffer.
             var ahead = TimeSpan.FromSeconds(sent / (double)Rate - 1) - clock.Elapsed;
-            if (ahead > TimeSpan.Zero) await Task.Delay(ahead, aborted);
+            if (ahead > TimeSpan.Zero) await Task.Delay(ahead, streaming.Token);
         }
     }
     catch (OperationCanceledException) { }
