@@ -110,9 +110,12 @@ namespace Windows.Media.Playback
                 var source=Source!.Source.StreamSource; source.Start();
                 while (source.Next(lifetime.Token) is {} sample)
                 {
-                    byte[] pcm=(byte[])sample.Buffer.Clone();
-                    for (int index=0; index+1<pcm.Length; index+=2) { short value=(short)(BitConverter.ToInt16(pcm, index)*Volume); pcm[index]=(byte)value; pcm[index+1]=(byte)(value>>8); }
-                    if (Environment.GetEnvironmentVariable("RADIO_SINK") is {Length: >0} sink) using (var file=new FileStream(sink, FileMode.Append)) file.Write(pcm, 0, pcm.Length);
+                    if (Environment.GetEnvironmentVariable("RADIO_SINK") is {Length: >0} sink)
+                    {
+                        byte[] pcm=(byte[])sample.Buffer.Clone();
+                        for (int index=0; index+1<pcm.Length; index+=2) { short value=(short)(BitConverter.ToInt16(pcm, index)*Volume); pcm[index]=(byte)value; pcm[index+1]=(byte)(value>>8); }
+                        using var file=new FileStream(sink, FileMode.Append); file.Write(pcm, 0, pcm.Length);
+                    }
                     if (lifetime.Token.WaitHandle.WaitOne(sample.Duration)) return;
                 }
                 if (!lifetime.IsCancellationRequested) MediaEnded?.Invoke(this, null);
