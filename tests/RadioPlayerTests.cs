@@ -60,7 +60,7 @@ public sealed class RadioPlayerTests : IDisposable
     {
         Connect(Link); UntilConnected();
         Assert.Equal("Ann Lee — Blue Hour", Text("track"));
-        Assert.Contains("/api/stations/jazz", station.Requests); Assert.Contains("/api/stations/jazz/stream", station.Requests);
+        lock (station.Requests) { Assert.Contains("/api/stations/jazz", station.Requests); Assert.Contains("/api/stations/jazz/stream", station.Requests); }
         Until(() => Played > 0);
         // The stream's 0x1010 samples arrive scaled by the starting volume of 75.
         Assert.Equal((short)(0x1010 * 0.75), BitConverter.ToInt16(File.ReadAllBytes(sink), 0));
@@ -168,6 +168,7 @@ public sealed class RadioPlayerTests : IDisposable
     /// </summary>
     private sealed class StationServer : IDisposable
     {
+        private static readonly byte[] Block = Enumerable.Repeat((byte)0x10, 9600).ToArray();
         private readonly HttpListener listener = new();
         internal readonly int Port;
         internal volatile string? Json = """{"id":"jazz","name":"Night Jazz","live":true,"artist":"Ann Lee","title":"Blue Hour"}""";
@@ -190,7 +191,7 @@ public sealed class RadioPlayerTests : IDisposable
             {
                 if (Json is not { } json) response.StatusCode = 404;
                 else if (!path.EndsWith("/stream")) { byte[] body = Encoding.UTF8.GetBytes(json); response.ContentType = "application/json"; await response.OutputStream.WriteAsync(body, 0, body.Length); }
-                else do { byte[] block = Enumerable.Repeat((byte)0x10, 9600).ToArray(); await response.OutputStream.WriteAsync(block, 0, block.Length); await Task.Delay(200); } while (Endless);
+                else do { await response.OutputStream.WriteAsync(Block, 0, Block.Length); await Task.Delay(200); } while (Endless);
                 response.Close();
             }
             catch (Exception exception) when (exception is IOException or HttpListenerException or ObjectDisposedException) { StreamClosed.TrySetResult(true); }
