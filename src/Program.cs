@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Windows.Media.Playback;
 using Windows.Media.Core;
@@ -146,7 +147,7 @@ internal sealed class RadioPlayer : Form
             worker.MediaFailed += delegate(MediaPlayer _, MediaPlayerFailedEventArgs args) { PostStop(session, "Playback failed. "+args.ErrorMessage); };
             worker.Play(); refresh.Start(); status.Text="Connected. Use your keyboard or media keys to control playback.";
         }
-        catch (Exception exception) when (exception is ArgumentException or FormatException or HttpRequestException or OperationCanceledException or COMException)
+        catch (Exception exception) when (exception is ArgumentException or FormatException or HttpRequestException or JsonException or OperationCanceledException or COMException)
         {
             session?.Dispose();
             connect.Enabled=address.Enabled=true; stop.Enabled=false;
@@ -231,7 +232,7 @@ internal sealed class RadioPlayer : Form
             // The session may have been stopped or replaced during the await.
             if (ReferenceEquals(active, session) && station is not null) SetTrack(session, station);
         }
-        catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException or COMException) { }
+        catch (Exception exception) when (exception is HttpRequestException or JsonException or OperationCanceledException or COMException) { }
         finally { session.Polling=false; }
     }
 

@@ -74,7 +74,7 @@ public sealed class RadioPlayerTests : IDisposable
     }
 
     [Fact]
-    public void RefusedInputAndUnknownStationLeaveConnectEnabled()
+    public void RefusedInputAndFailedConnectsLeaveConnectEnabled()
     {
         Connect("ftp://127.0.0.1/?station=jazz");
         Assert.Equal("Enter a local station ID or paste a complete listen link.", Text("status"));
@@ -82,12 +82,16 @@ public sealed class RadioPlayerTests : IDisposable
         station.Json = null; Connect(Link);
         Until(() => Text("status").Contains("404"));
         Assert.True(Enabled("connect") && Enabled("address")); Assert.False(Enabled("stop"));
+        station.Json = "{"; Connect(Link);
+        Until(() => Enabled("connect"));
     }
 
     [Fact]
-    public void NowPlayingFollowsTheStation()
+    public async Task NowPlayingFollowsTheStation()
     {
         Connect(Link); UntilConnected();
+        station.Json = "{";
+        await OnUi(() => (Task)typeof(RadioPlayer).GetMethod("RefreshAsync", Private)!.Invoke(form, null));
         station.Json = """{"id":"jazz","name":"Night Jazz","live":true,"artist":"Bo Ray","title":"Late Call"}""";
         Until(() => Text("track") == "Bo Ray — Late Call");
     }
