@@ -121,9 +121,11 @@ internal sealed class RadioPlayer : Form
         try
         {
             Uri stationEndpoint = ParseStation(address.Text), streamEndpoint = new(stationEndpoint + "/stream");
-            Station startup = await Http.GetFromJsonAsync<Station>(stationEndpoint) ?? throw new HttpRequestException("No station was returned.");
+            // Active holds the session while it connects, so Stop cancels its requests.
+            session = active = new(stationEndpoint);
+            using var timeout=CancellationTokenSource.CreateLinkedTokenSource(session.Lifetime.Token); timeout.CancelAfter(TimeSpan.FromSeconds(10));
+            Station startup = await Http.GetFromJsonAsync<Station>(stationEndpoint, timeout.Token) ?? throw new HttpRequestException("No station was returned.");
 
-            session = new(stationEndpoint);
             var request = new HttpRequestMessage(HttpMethod.Get, streamEndpoint);
             request.Headers.Range = new(0, null);
             // ResponseHeadersRead returns once headers arrive instead of buffering the endless
@@ -141,15 +143,17 @@ internal sealed class RadioPlayer : Form
             session.Item=new(MediaSource.CreateFromMediaStreamSource(source));
             SetTrack(session, startup);
             var worker=new MediaPlayer { Source=session.Item, Volume=volume.Value/100.0 };
-            // Active is set before playback events can fire, so PostStop recognises this session.
-            session.Player=worker; active=session;
+            // Active was set before playback events can fire, so PostStop recognises this session.
+            session.Player=worker;
             worker.MediaEnded += delegate { PostStop(session, "Broadcast ended."); };
             worker.MediaFailed += delegate(MediaPlayer _, MediaPlayerFailedEventArgs args) { PostStop(session, "Playback failed. "+args.ErrorMessage); };
             worker.Play(); refresh.Start(); status.Text="Connected. Use your keyboard or media keys to control playback.";
         }
-        catch (Exception exception) when (exception is ArgumentException or FormatException or HttpRequestException or JsonException or OperationCanceledException or COMException)
+        catch (Exception exception) when (exception is ArgumentException or FormatException or HttpRequestException or JsonException or OperationCanceledException or ObjectDisposedException or COMException)
         {
-            session?.Dispose();
+            // A session that Stop ended was disposed and reset there.
+            if (!ReferenceEquals(active, session)) return;
+            active=null; session?.Dispose();
             connect.Enabled=address.Enabled=true; stop.Enabled=false;
             status.Text=exception is OperationCanceledException ? "Timed out. Is SyleVio RadioService running?" : exception.Message;
         }

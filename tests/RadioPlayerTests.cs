@@ -84,6 +84,11 @@ public sealed class RadioPlayerTests : IDisposable
         Assert.True(Enabled("connect") && Enabled("address")); Assert.False(Enabled("stop"));
         station.Json = "{"; Connect(Link);
         Until(() => Enabled("connect"));
+        // A service that accepts the connection but never answers times out.
+        var silent = new TcpListener(IPAddress.Loopback, 0); silent.Start();
+        Connect($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/?station=jazz");
+        Until(() => Enabled("connect")); silent.Stop();
+        Assert.StartsWith("Timed out.", Text("status"));
     }
 
     [Fact]
@@ -112,12 +117,15 @@ public sealed class RadioPlayerTests : IDisposable
     [Fact]
     public void StopEndsPlayback()
     {
+        // Stop while connecting ends that connect, so only the next one streams.
+        OnUi(() => { Connect(Link); Get<Button>("stop").PerformClick(); return 0; });
         Connect(Link); UntilConnected(); Until(() => Played > 0);
         OnUi(() => { Get<Button>("stop").PerformClick(); return 0; });
         Assert.Equal("Stopped.", Text("status"));
         Assert.True(Enabled("connect") && Enabled("address")); Assert.False(Enabled("stop"));
         Thread.Sleep(300); long played = Played; Thread.Sleep(700);
         Assert.Equal(played, Played);
+        lock (station.Requests) Assert.Single(station.Requests, "/api/stations/jazz/stream");
     }
 
     [Fact]
