@@ -142,12 +142,12 @@ internal sealed class RadioPlayer : Form
             source.SampleRequested += delegate(MediaStreamSource _, MediaStreamSourceSampleRequestedEventArgs args) { ReadSample(session, args.Request, token); };
             session.Item=new(MediaSource.CreateFromMediaStreamSource(source));
             SetTrack(session, startup);
-            var worker=new MediaPlayer { Source=session.Item, Volume=volume.Value/100.0 };
+            var player=new MediaPlayer { Source=session.Item, Volume=volume.Value/100.0 };
             // Active was set before playback events can fire, so PostStop recognises this session.
-            session.Player=worker;
-            worker.MediaEnded += delegate { PostStop(session, "Broadcast ended."); };
-            worker.MediaFailed += delegate(MediaPlayer _, MediaPlayerFailedEventArgs args) { PostStop(session, "Playback failed. "+args.ErrorMessage); };
-            worker.Play(); refresh.Start(); status.Text="Connected. Use your keyboard or media keys to control playback.";
+            session.Player=player;
+            player.MediaEnded += delegate { PostStop(session, "Broadcast ended."); };
+            player.MediaFailed += delegate(MediaPlayer _, MediaPlayerFailedEventArgs args) { PostStop(session, "Playback failed. "+args.ErrorMessage); };
+            player.Play(); refresh.Start(); status.Text="Connected. Use your keyboard or media keys to control playback.";
         }
         catch (Exception exception) when (exception is ArgumentException or FormatException or HttpRequestException or JsonException or OperationCanceledException or ObjectDisposedException or COMException)
         {
@@ -180,10 +180,10 @@ internal sealed class RadioPlayer : Form
             if (length==0 || token.IsCancellationRequested) return;
             using var writer=new Windows.Storage.Streams.DataWriter();
             writer.WriteBytes(length==bytes.Length ? bytes : bytes[..length]);
-            var media=MediaStreamSample.CreateFromBuffer(writer.DetachBuffer(), TimeSpan.FromSeconds(session.Samples/(double)Rate));
+            var sample=MediaStreamSample.CreateFromBuffer(writer.DetachBuffer(), TimeSpan.FromSeconds(session.Samples/(double)Rate));
             // 48000 is the bytes per second (Rate * 2). A full 9600-byte read lasts 0.2 s and
             // advances Samples by 4800, so the next timestamp is 4800/24000 = 0.2 s later.
-            session.Samples += length/2; media.Duration=TimeSpan.FromSeconds(length/48000.0); request.Sample=media;
+            session.Samples += length/2; sample.Duration=TimeSpan.FromSeconds(length/48000.0); request.Sample=sample;
         }
         catch (Exception exception) when (exception is IOException or OperationCanceledException or ObjectDisposedException or COMException)
         {
