@@ -72,7 +72,7 @@ internal sealed class RadioPlayer : Form
         StartPosition = FormStartPosition.CenterScreen;
 
         var layout = new TableLayoutPanel { Dock=DockStyle.Fill, Padding=new(18), ColumnCount=1, RowCount=5 };
-        for (int index=0; index<5; index++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        for (int index=0; index<layout.RowCount; index++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         var controls = new FlowLayoutPanel { AutoSize=true, Dock=DockStyle.Fill };
         controls.Controls.AddRange([connect, stop, new Label { Text="Volume", AutoSize=true, Margin=new(16,7,0,0) }, volume]);
         var heading = new FlowLayoutPanel { AutoSize=true, Dock=DockStyle.Fill, WrapContents=false };
