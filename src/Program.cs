@@ -151,11 +151,8 @@ internal sealed class RadioPlayer : Form
         }
         catch (Exception exception) when (exception is ArgumentException or FormatException or HttpRequestException or JsonException or OperationCanceledException or ObjectDisposedException or COMException)
         {
-            // A session that Stop ended was disposed and reset there.
-            if (!ReferenceEquals(active, session)) return;
-            active=null; session?.Dispose();
-            connect.Enabled=address.Enabled=true; stop.Enabled=false;
-            status.Text=exception is OperationCanceledException ? "Timed out. Is SyleVio RadioService running?" : exception.Message;
+            // A session that Stop already ended stays as Stop left it; otherwise Stop ends it here.
+            if (ReferenceEquals(active, session)) Stop(exception is OperationCanceledException ? "Timed out. Is SyleVio RadioService running?" : exception.Message);
         }
     }
 
