@@ -107,10 +107,10 @@ namespace Windows.Media.Playback
         {
             try
             {
-                var source=Source!.Source.StreamSource; source.Start();
+                var source=Source!.Source.StreamSource; var sink=Environment.GetEnvironmentVariable("RADIO_SINK"); source.Start();
                 while (source.Next(lifetime.Token) is {} sample)
                 {
-                    if (Environment.GetEnvironmentVariable("RADIO_SINK") is {Length: >0} sink)
+                    if (sink is {Length: >0})
                     {
                         byte[] pcm=(byte[])sample.Buffer.Clone();
                         for (int index=0; index+1<pcm.Length; index+=2) { short value=(short)(BitConverter.ToInt16(pcm, index)*Volume); pcm[index]=(byte)value; pcm[index+1]=(byte)(value>>8); }
